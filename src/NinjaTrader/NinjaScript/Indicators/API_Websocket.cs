@@ -28,7 +28,11 @@ namespace NinjaTrader.NinjaScript.Indicators
     /// </summary>
     public sealed class CalvoRiaOrderflowClient : IDisposable
     {
-        private const string NegotiateUrl = "https://api.orderflow-feed.example/v2/negotiate";
+        /// <summary>
+        /// The environment variable CALVORIA_NEGOTIATE_URL, when set, points negotiation elsewhere.
+        /// </summary>
+        private static readonly string NegotiateUrl =
+            Environment.GetEnvironmentVariable("CALVORIA_NEGOTIATE_URL") ?? "https://api.orderflow-feed.example/v2/negotiate";
         private const string OrderflowHub = "orderflow";
 
         private sealed class NegotiateResult
