@@ -25,9 +25,7 @@ namespace NinjaTrader.Gui.Chart
 {
     public enum ScaleJustification
     {
-        Left,
-        Right,
-        Overlay
+        Right
     }
 }
 

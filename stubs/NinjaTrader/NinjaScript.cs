@@ -14,7 +14,6 @@ namespace NinjaTrader.NinjaScript
 
     public enum Calculate
     {
-        OnBarClose,
         OnEachTick
     }
 
