@@ -16,9 +16,11 @@ namespace CalvoriaOrderflow.Tests
     /// </summary>
     internal static class Feed
     {
-        public const string Key = "live-key";
-        public const string InvalidKey = "invalid-key";
-        public const string NoAccessKey = "no-access-key";
+        // Fields, not constants, so that naming a key starts the feed and sets the negotiation URL
+        // before any indicator negotiates.
+        public static readonly string Key = "live-key";
+        public static readonly string InvalidKey = "invalid-key";
+        public static readonly string NoAccessKey = "no-access-key";
 
         private static readonly List<string> lines = new List<string>();
         private static readonly StringWriter printed = new StringWriter();
