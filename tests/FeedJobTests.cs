@@ -86,7 +86,7 @@ namespace CalvoriaOrderflow.Tests
         public void RemovingTheLastIndicatorOfAKeyAndSymbolClosesTheConnection()
         {
             calvoriaOrderflow first = Load(Feed.Key, "NDX");
-            calvoriaOrderflow second = Load(Feed.Key, "ndx");
+            calvoriaOrderflow second = Load(Feed.Key, " ndx ");
             Assert.True(Feed.WaitFor(() => Feed.Count("joined feed_NDX_orderflow_orderflow") == 1));
 
             first.SetState(State.Terminated);

@@ -524,8 +524,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         /// <summary>
         /// Runs on the receive thread holding SyncRoot, so the subscriber list cannot change
-        /// mid-loop; each subscriber only takes its own lock. Only subscribers whose ticker matches
-        /// the message's Ticker receive it.
+        /// mid-loop; each subscriber only takes its own lock. Only subscribers whose trimmed ticker
+        /// matches the message's Ticker receive it.
         /// </summary>
         private static void DispatchMessage(ManagedClient managedClient, OrderflowReceivedEventArgs args)
         {
@@ -533,7 +533,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 foreach (calvoriaOrderflow subscriber in managedClient.Subscribers)
                 {
-                    if (string.Equals(subscriber.ticker, args.Message.Ticker, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals((subscriber.ticker ?? string.Empty).Trim(), args.Message.Ticker, StringComparison.OrdinalIgnoreCase))
                         subscriber.OnDataReceived(args.Message);
                 }
             }
