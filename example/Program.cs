@@ -1,5 +1,5 @@
 // Does the platform's part for one calvoriaOrderflow: defaults, properties, Configure, DataLoaded,
-// a tick every 250 ms over a few bars, then Terminated.
+// Historical (no bars), Realtime, a tick every 250 ms over a few bars, then Terminated.
 // Usage: Example API_KEY SYMBOL [Dex|Gex|Convexity] [DTE_0|DTE_1]
 using System;
 using System.Threading;
@@ -23,6 +23,8 @@ internal static class Program
             indicator.Dte = (CalvoriaDteType)Enum.Parse(typeof(CalvoriaDteType), args[3], true);
         indicator.SetState(State.Configure);
         indicator.SetState(State.DataLoaded);
+        indicator.SetState(State.Historical);
+        indicator.SetState(State.Realtime);
 
         for (int bar = 0; bar < Bars; bar++)
         {

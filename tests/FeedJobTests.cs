@@ -15,7 +15,7 @@ namespace CalvoriaOrderflow.Tests
     /// </summary>
     public class FeedJobTests
     {
-        internal static calvoriaOrderflow Load(string key, string symbol, CalvoriaValueOrderFlow valueType = CalvoriaValueOrderFlow.Dex, CalvoriaDteType dte = CalvoriaDteType.DTE_0)
+        internal static calvoriaOrderflow Load(string key, string symbol, CalvoriaValueOrderFlow valueType = CalvoriaValueOrderFlow.Dex, CalvoriaDteType dte = CalvoriaDteType.DTE_0, bool live = true)
         {
             calvoriaOrderflow indicator = new calvoriaOrderflow();
             indicator.SetState(State.SetDefaults);
@@ -26,7 +26,13 @@ namespace CalvoriaOrderflow.Tests
             indicator.Dte = dte;
             indicator.SetState(State.Configure);
             indicator.SetState(State.DataLoaded);
+            indicator.SetState(State.Historical);
             indicator.Tick(true);
+            if (live)
+            {
+                indicator.SetState(State.Realtime);
+                indicator.Tick(true);
+            }
             return indicator;
         }
 
@@ -47,6 +53,7 @@ namespace CalvoriaOrderflow.Tests
             foreach (CalvoriaDteType dte in new[] { CalvoriaDteType.DTE_0, CalvoriaDteType.DTE_1 })
                 foreach (CalvoriaValueOrderFlow valueType in new[] { CalvoriaValueOrderFlow.Dex, CalvoriaValueOrderFlow.Gex, CalvoriaValueOrderFlow.Convexity })
                     indicators.Add(Load(Feed.Key, "ES_SPX", valueType, dte));
+            calvoriaOrderflow historical = Load(Feed.Key, "ES_SPX", live: false);
             Assert.True(Feed.WaitFor(() => Feed.Count("joined feed_ES_SPX_orderflow_orderflow") == 1));
 
             Feed.Send("ES_SPX 1 2 3 4 5 6");
@@ -66,6 +73,15 @@ namespace CalvoriaOrderflow.Tests
             }
             Assert.Equal(negotiations + 1, Feed.Count("negotiate " + Feed.Key));
 
+            // Flow received while historical bars are processed goes neither on them nor on the
+            // first live bar.
+            historical.Tick(true);
+            Assert.Equal(0, historical.Impulsions[0]);
+            historical.SetState(State.Realtime);
+            historical.Tick(true);
+            Assert.Equal(0, historical.Impulsions[0]);
+
+            indicators.Add(historical);
             foreach (calvoriaOrderflow indicator in indicators)
                 indicator.SetState(State.Terminated);
             Assert.True(Feed.WaitFor(() => Feed.Count("closed feed_ES_SPX_orderflow_orderflow") == 1));

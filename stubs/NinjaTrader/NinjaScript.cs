@@ -9,6 +9,8 @@ namespace NinjaTrader.NinjaScript
         SetDefaults,
         Configure,
         DataLoaded,
+        Historical,
+        Realtime,
         Terminated
     }
 

@@ -111,10 +111,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // pending sum until DataLoaded clears it.
                 SharedConnectionManager.Register(this);
             }
-            else if (State == State.DataLoaded)
+            else if (State == State.DataLoaded || State == State.Realtime)
             {
-                // Drops anything received while historical data loaded, so it is not added to the
-                // first live bar.
+                // Drops anything received while historical data loaded and its bars were
+                // processed, so it is not added to the first live bar.
                 lock (_dataLock) { _pendingHitsSum = 0; }
             }
             else if (State == State.Terminated)
@@ -172,7 +172,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// </summary>
         protected override void OnBarUpdate()
         {
-            if (CurrentBar < 0)
+            // Live flow is kept out of historical bars.
+            if (CurrentBar < 0 || State == State.Historical)
                 return;
 
             // A new bar restarts the running total, so each bar shows only flow drained while it
