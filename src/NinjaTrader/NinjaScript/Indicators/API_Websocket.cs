@@ -140,7 +140,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             request.Timeout = 30000;
 
             // Cancelling the token aborts the request, which surfaces as a WebException with no
-            // response and is rethrown.
+            // response and is rethrown. Timeout does not cover GetResponseAsync, so a timer also
+            // aborts the request once it has passed.
+            using (Timer timeout = new Timer(state => request.Abort(), null, request.Timeout, Timeout.Infinite))
             using (CancellationTokenRegistration registration = token.Register(() => request.Abort()))
             {
                 try
