@@ -134,7 +134,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             request.Method = "GET";
             request.Accept = "application/json";
             request.UserAgent = string.IsNullOrWhiteSpace(userAgent) ? CalvoRiaHeaders.UserAgent : userAgent;
-            request.Headers["X-calvoria-plugin"] = "v4.11";
+            request.Headers["X-calvoria-plugin"] = CalvoRiaHeaders.Plugin;
             // The key goes into the Basic header exactly as entered, apart from trimming.
             request.Headers["Authorization"] = "Basic " + apiKey.Trim();
             request.Timeout = 30000;
